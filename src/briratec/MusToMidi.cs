@@ -181,12 +181,12 @@ namespace BriraTec
 
             public void StartWriting()
             {
-                Write((Byte[])(new Byte[] { 0x4D, 0x54, 0x68, 0x64, // MThd
-                                            0x00, 0x00, 0x00, 0x06, // length
-                                            0x00, 0x00, 0x00, 0x01, // Format = 0, ntrks = 1
-                                            0x00, 0x46,             // Time format & val : 70 ticks/beat
-                                            0x4D, 0x54, 0x72, 0x6B, // MTrk
-                                            0x00, 0x00, 0x00, 0x00})); // length
+                Write(new Byte[] { 0x4D, 0x54, 0x68, 0x64, // MThd
+                                   0x00, 0x00, 0x00, 0x06, // length
+                                   0x00, 0x00, 0x00, 0x01, // Format = 0, ntrks = 1
+                                   0x00, 0x46,             // Time format & val : 70 ticks/beat
+                                   0x4D, 0x54, 0x72, 0x6B, // MTrk
+                                   0x00, 0x00, 0x00, 0x00}); // length
                 this.queuedTime = 0;
                 this.TrackSizeWriteLocation = BaseStream.Position - 4;
             }
@@ -210,12 +210,12 @@ namespace BriraTec
             public void WriteTime(UInt32 time)
             {
                 // Convert time to time format.
-                UInt32 timeFormat = (UInt32)(time & 0x7F);
+                UInt32 timeFormat = time & 0x7F;
 
                 while ((time = (time >> 7)) != 0)
                 {
                     timeFormat <<= 8;
-                    timeFormat |= ((UInt32)((time & 0x7F) | 0x80));
+                    timeFormat |= (time & 0x7F) | 0x80;
                 }
 
                 for (; ; )
