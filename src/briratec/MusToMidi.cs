@@ -358,13 +358,11 @@ namespace BriraTec
 
         public static Byte[] ConvertMusToMidi(Stream input)
         {
-            Byte[] midiData;
             using (MemoryStream mem = new MemoryStream())
             {
                 ConvertMusToMidi(input, mem);
-                midiData = mem.ToArray();
+                return mem.ToArray();
             }
-            return midiData;
         }
 
         public static Byte[] ConvertMusToMidi(Byte[] input)
