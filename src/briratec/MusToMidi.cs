@@ -243,7 +243,7 @@ namespace BriraTec
             public void WritePressKey(Int32 channel, Int32 key, Int32 velocity)
             {
                 this.WriteTime(this.queuedTime);
-                this.Write((Byte)(0x9 << 4 | channel));
+                this.Write((Byte)((Byte)MidiEventCode.PressKey | channel));
                 this.Write((Byte)(key & 0x7F));
                 this.Write((Byte)(velocity & 0x7F));
             }
@@ -251,7 +251,7 @@ namespace BriraTec
             public void WriteReleaseKey(Int32 channel, Int32 key)
             {
                 this.WriteTime(this.queuedTime);
-                this.Write((Byte)(0x8 << 4 | channel));
+                this.Write((Byte)((Byte)MidiEventCode.ReleaseKey | channel));
                 this.Write((Byte)(key & 0x7F));
                 this.Write((Byte)(0));
             }
@@ -259,7 +259,7 @@ namespace BriraTec
             public void WritePitchWheel(Int32 channel, Int32 wheel)
             {
                 this.WriteTime(this.queuedTime);
-                this.Write((Byte)(0xE << 4 | channel));
+                this.Write((Byte)((Byte)MidiEventCode.PitchWheel | channel));
                 this.Write((Byte)(wheel & 0x7F));
                 this.Write((Byte)((wheel >> 7) & 0x7F));
             }
@@ -267,14 +267,14 @@ namespace BriraTec
             public void WritePatchChange(Int32 channel, Int32 patch)
             {
                 this.WriteTime(this.queuedTime);
-                this.Write((Byte)(0xC << 4 | channel));
+                this.Write((Byte)((Byte)MidiEventCode.ChangePatch | channel));
                 this.Write((Byte)(patch & 0x7F));
             }
 
             public void WriteChangeController(Int32 channel, Int32 control, Int32 value)
             {
                 this.WriteTime(this.queuedTime);
-                this.Write((Byte)(0xB << 4 | channel));
+                this.Write((Byte)((Byte)MidiEventCode.ChangeController | channel));
                 this.Write((Byte)(control & 0x7F));
                 value = System.Math.Min(value, 127);
                 this.Write((Byte)(value & 0x7F));
